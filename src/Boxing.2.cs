@@ -7,7 +7,7 @@ public partial class Boxing
         switch (GetBinaryResultType(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.CE0BFEE4() ^ right.CE0BFEE4());
+                return new Int32Value(left.ToInt32() ^ right.ToInt32());
             case TypeCode.Int64:
                 return new Int64Value(left.ToInt642() ^ right.ToInt642());
             case TypeCode.Single:
@@ -42,7 +42,7 @@ public partial class Boxing
         switch (GetBinaryResultType(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.CE0BFEE4() | right.CE0BFEE4());
+                return new Int32Value(left.ToInt32() | right.ToInt32());
             case TypeCode.Int64:
                 return new Int64Value(left.ToInt642() | right.ToInt642());
             case TypeCode.Single:
@@ -77,7 +77,7 @@ public partial class Boxing
         switch (GetBinaryResultType(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.CE0BFEE4() & right.CE0BFEE4());
+                return new Int32Value(left.ToInt32() & right.ToInt32());
             case TypeCode.Int64:
                 return new Int64Value(left.ToInt642() & right.ToInt642());
             case TypeCode.Single:
@@ -168,8 +168,8 @@ public partial class Boxing
         {
             if (!isUnsigned)
             {
-                int leftInt = left.CE0BFEE4();
-                result = leftInt.CompareTo(right.CE0BFEE4());
+                int leftInt = left.ToInt32();
+                result = leftInt.CompareTo(right.ToInt32());
             }
             else
             {
@@ -198,7 +198,7 @@ public partial class Boxing
         switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new Int32Value(~value.CE0BFEE4());
+                return new Int32Value(~value.ToInt32());
             case TypeCode.Int64:
                 return new Int64Value(~value.ToInt642());
             default:
@@ -214,7 +214,7 @@ public partial class Boxing
         switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new Int32Value(-value.CE0BFEE4());
+                return new Int32Value(-value.ToInt32());
             case TypeCode.Int64:
                 return new Int64Value(-value.ToInt642());
             case TypeCode.Single:
@@ -241,20 +241,20 @@ public partial class Boxing
                 // sign bit. For example, -8 (0xFFFFFFF8) shifted by 1 gives 0x7FFFFFFC, while the
                 // signed path gives -4.
                 uint unsignedValue = value.ToUInt32();
-                return new Int32Value((int)(unsignedValue >> (shift.CE0BFEE4() & 31)));
+                return new Int32Value((int)(unsignedValue >> (shift.ToInt32() & 31)));
             }
-            int signedValue = value.CE0BFEE4();
-            return new Int32Value(signedValue >> (shift.CE0BFEE4() & 31));
+            int signedValue = value.ToInt32();
+            return new Int32Value(signedValue >> (shift.ToInt32() & 31));
         }
         if (type == TypeCode.Int64)
         {
             if (isUnsigned)
             {
                 ulong unsignedLong = value.ToUInt64();
-                return new Int64Value((long)(unsignedLong >> (shift.CE0BFEE4() & 63)));
+                return new Int64Value((long)(unsignedLong >> (shift.ToInt32() & 63)));
             }
             long signedLong = value.ToInt642();
-            return new Int64Value(signedLong >> (shift.CE0BFEE4() & 63));
+            return new Int64Value(signedLong >> (shift.ToInt32() & 63));
         }
         throw new InvalidOperationException();
     }
@@ -268,14 +268,14 @@ public partial class Boxing
         TypeCode type = value.GetTypeCode();
         if (type == TypeCode.Int32)
         {
-            int intValue = value.CE0BFEE4();
+            int intValue = value.ToInt32();
             // Bits shifted past bit 31 are dropped. For example, 0x40000000 << 2 gives 0.
-            return new Int32Value(intValue << (shift.CE0BFEE4() & 31));
+            return new Int32Value(intValue << (shift.ToInt32() & 31));
         }
         if (type == TypeCode.Int64)
         {
             long longValue = value.ToInt642();
-            return new Int64Value(longValue << (shift.CE0BFEE4() & 63));
+            return new Int64Value(longValue << (shift.ToInt32() & 63));
         }
         throw new InvalidOperationException();
     }
