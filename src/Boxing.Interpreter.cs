@@ -52,6 +52,7 @@ public partial class Boxing
         body = method.GetMethodBody();
         code = body.GetILAsByteArray();
         AddCoreHandlers();
+        AddConversionHandlers();
     }
 
     /// <summary>
