@@ -234,10 +234,10 @@ public partial class Boxing
         if (!method.Name.Equals("GetValueOrDefault", StringComparison.Ordinal))
             return true;
 
-        // With no value, the result is the default instance of the underlying type, for example 0
-        // for int?.
+        // With no value, the result is the argument of GetValueOrDefault(T), or else the default
+        // instance of the underlying type, for example 0 for int?.
         if (instance == null)
-            instance = Activator.CreateInstance(Nullable.GetUnderlyingType(method.DeclaringType));
+            instance = arguments.Length > 0 ? arguments[0] : Activator.CreateInstance(Nullable.GetUnderlyingType(method.DeclaringType));
         result = instance;
         return true;
     }

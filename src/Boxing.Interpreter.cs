@@ -53,6 +53,7 @@ public partial class Boxing
         code = body.GetILAsByteArray();
         AddCoreHandlers();
         AddConversionHandlers();
+        AddMemberHandlers();
     }
 
     /// <summary>
