@@ -32,6 +32,7 @@ public class CoreTests
     private static int NotEqualInt(int a, int b) { if (a != b) return 1; return 0; }
     private static bool IsNull(object o) { return o == null; }
     private static bool IsNotNull(object o) { return o != null; }
+    private static bool SameObject(object a, object b) { return a == b; }
     private static int PostDecrement(int a) { int i = a; int j = i--; return j - i; }
     private static int Add(int a, int b) { return a + b; }
 
@@ -80,8 +81,11 @@ public class CoreTests
     }
 
     [Fact]
-    public void NullComparisons()
+    public void ReferenceComparisons()
     {
+        var shared = new object();
+        Interpreted.AssertSame(typeof(CoreTests), nameof(SameObject), shared, shared);
+        Interpreted.AssertSame(typeof(CoreTests), nameof(SameObject), shared, new object());
         Interpreted.AssertSame(typeof(CoreTests), nameof(IsNull), new object[] { null });
         Interpreted.AssertSame(typeof(CoreTests), nameof(IsNull), new object());
         Interpreted.AssertSame(typeof(CoreTests), nameof(IsNotNull), new object[] { null });
