@@ -237,7 +237,9 @@ public partial class Boxing
         // With no value, the result is the argument of GetValueOrDefault(T), or else the default
         // instance of the underlying type, for example 0 for int?.
         if (instance == null)
-            instance = arguments.Length > 0 ? arguments[0] : Activator.CreateInstance(Nullable.GetUnderlyingType(method.DeclaringType));
+            instance = arguments.Length > 0
+                ? arguments[0]
+                : Activator.CreateInstance(Nullable.GetUnderlyingType(method.DeclaringType));
         result = instance;
         return true;
     }
