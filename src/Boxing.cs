@@ -198,9 +198,9 @@ public partial class Boxing
 
             case TypeCode.Single:
                 if(!isUnsigned)
-                    return new DoubleValue(left.ToSingle() * right.ToSingle());
+                    return new SingleValue(left.ToSingle() * right.ToSingle());
 
-                return new DoubleValue(left.Dereference().ToSingle() * right.Dereference().ToSingle());
+                return new SingleValue(left.Dereference().ToSingle() * right.Dereference().ToSingle());
 
             case TypeCode.Double:
                 if(!isUnsigned)
