@@ -9,7 +9,7 @@ public partial class Boxing
             case TypeCode.Int32:
                 return new Int32Value(left.ToInt32() ^ right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() ^ right.ToInt642());
+                return new Int64Value(left.ToInt64() ^ right.ToInt64());
             case TypeCode.Single:
                 float single;
                 if (IntPtr.Size != 4)
@@ -44,7 +44,7 @@ public partial class Boxing
             case TypeCode.Int32:
                 return new Int32Value(left.ToInt32() | right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() | right.ToInt642());
+                return new Int64Value(left.ToInt64() | right.ToInt64());
             case TypeCode.Single:
                 float single;
                 if (IntPtr.Size != 4)
@@ -79,7 +79,7 @@ public partial class Boxing
             case TypeCode.Int32:
                 return new Int32Value(left.ToInt32() & right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() & right.ToInt642());
+                return new Int64Value(left.ToInt64() & right.ToInt64());
             case TypeCode.Single:
                 float single;
                 if (IntPtr.Size != 4)
@@ -153,8 +153,8 @@ public partial class Boxing
         {
             if (!isUnsigned)
             {
-                long leftLong = left.ToInt642();
-                result = leftLong.CompareTo(right.ToInt642());
+                long leftLong = left.ToInt64();
+                result = leftLong.CompareTo(right.ToInt64());
             }
             else
             {
@@ -200,7 +200,7 @@ public partial class Boxing
             case TypeCode.Int32:
                 return new Int32Value(~value.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(~value.ToInt642());
+                return new Int64Value(~value.ToInt64());
             default:
                 throw new InvalidOperationException();
         }
@@ -216,7 +216,7 @@ public partial class Boxing
             case TypeCode.Int32:
                 return new Int32Value(-value.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(-value.ToInt642());
+                return new Int64Value(-value.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(-value.ToSingle());
             case TypeCode.Double:
@@ -253,7 +253,7 @@ public partial class Boxing
                 ulong unsignedLong = value.ToUInt64();
                 return new Int64Value((long)(unsignedLong >> (shift.ToInt32() & 63)));
             }
-            long signedLong = value.ToInt642();
+            long signedLong = value.ToInt64();
             return new Int64Value(signedLong >> (shift.ToInt32() & 63));
         }
         throw new InvalidOperationException();
@@ -274,7 +274,7 @@ public partial class Boxing
         }
         if (type == TypeCode.Int64)
         {
-            long longValue = value.ToInt642();
+            long longValue = value.ToInt64();
             return new Int64Value(longValue << (shift.ToInt32() & 63));
         }
         throw new InvalidOperationException();

@@ -46,7 +46,7 @@ public partial class Boxing
             case TypeCode.UInt32:
                 return new UInt32Value(stackValue != null ? stackValue.ToUInt32() : Convert.ToUInt32(value));
             case TypeCode.Int64:
-                return new Int64Value(stackValue != null ? stackValue.ToInt642() : Convert.ToInt64(value));
+                return new Int64Value(stackValue != null ? stackValue.ToInt64() : Convert.ToInt64(value));
             case TypeCode.UInt64:
                 return new UInt64Value(stackValue != null ? stackValue.ToUInt64() : Convert.ToUInt64(value));
             case TypeCode.Single:

@@ -597,7 +597,7 @@ public partial class Boxing
         /// </summary>
         public override ConcreteValue AsReference()
         {
-            return new Int64Value(ToInt642());
+            return new Int64Value(ToInt64());
         }
 
         /// <summary>
@@ -634,7 +634,7 @@ public partial class Boxing
             return (uint)ulongValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return (long)ulongValue;
         }
@@ -783,9 +783,9 @@ public partial class Boxing
             return innerBox.ToInt32();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return innerBox.ToInt642();
+            return innerBox.ToInt64();
         }
 
         public override byte ToByte()

@@ -53,7 +53,7 @@ public partial class Boxing
                     return new DoubleValue(ToDouble());
                 case TypeCode.Int64:
                 case TypeCode.UInt64:
-                    return new Int64Value(ToInt642());
+                    return new Int64Value(ToInt64());
                 case TypeCode.String:
                     return new StringValue(ToString());
                 case TypeCode.Object:
@@ -65,7 +65,7 @@ public partial class Boxing
             }
         }
 
-        public virtual long ToInt642()
+        public virtual long ToInt64()
         {
             object value = GetValue();
             if (value is ulong)
@@ -90,7 +90,7 @@ public partial class Boxing
             {
                 return (ulong)Convert.ToDouble(value);
             }
-            return (ulong)ToInt642();
+            return (ulong)ToInt64();
         }
 
         public virtual double ToDouble()
@@ -104,7 +104,7 @@ public partial class Boxing
             {
                 return Convert.ToDouble(value);
             }
-            return ToInt642();
+            return ToInt64();
         }
 
         public virtual float ToSingle()
@@ -118,7 +118,7 @@ public partial class Boxing
             {
                 return (float)Convert.ToDouble(value);
             }
-            return ToInt642();
+            return ToInt64();
         }
 
         /// <summary>
@@ -127,37 +127,37 @@ public partial class Boxing
         /// </summary>
         public virtual int ToInt32()
         {
-            return IsFloating(GetValue()) ? (int)ToDouble() : (int)ToInt642();
+            return IsFloating(GetValue()) ? (int)ToDouble() : (int)ToInt64();
         }
 
         public virtual uint ToUInt32()
         {
-            return IsFloating(GetValue()) ? (uint)ToDouble() : (uint)ToInt642();
+            return IsFloating(GetValue()) ? (uint)ToDouble() : (uint)ToInt64();
         }
 
         public virtual short ToInt16()
         {
-            return IsFloating(GetValue()) ? (short)ToDouble() : (short)ToInt642();
+            return IsFloating(GetValue()) ? (short)ToDouble() : (short)ToInt64();
         }
 
         public virtual ushort ToUInt16()
         {
-            return IsFloating(GetValue()) ? (ushort)ToDouble() : (ushort)ToInt642();
+            return IsFloating(GetValue()) ? (ushort)ToDouble() : (ushort)ToInt64();
         }
 
         public virtual sbyte ToSByte()
         {
-            return IsFloating(GetValue()) ? (sbyte)ToDouble() : (sbyte)ToInt642();
+            return IsFloating(GetValue()) ? (sbyte)ToDouble() : (sbyte)ToInt64();
         }
 
         public virtual byte ToByte()
         {
-            return IsFloating(GetValue()) ? (byte)ToDouble() : (byte)ToInt642();
+            return IsFloating(GetValue()) ? (byte)ToDouble() : (byte)ToInt64();
         }
 
         public virtual char ToChar()
         {
-            return IsFloating(GetValue()) ? (char)ToDouble() : (char)ToInt642();
+            return IsFloating(GetValue()) ? (char)ToDouble() : (char)ToInt64();
         }
 
         public virtual bool ToBoolean()
@@ -171,7 +171,7 @@ public partial class Boxing
             {
                 return new IntPtr(ToInt32());
             }
-            return new IntPtr(ToInt642());
+            return new IntPtr(ToInt64());
         }
 
         public virtual UIntPtr ToNativeUInt()
@@ -190,7 +190,7 @@ public partial class Boxing
         /// </summary>
         public virtual object ConvertTo(Type type, bool isUnsigned)
         {
-            decimal value = isUnsigned ? ToUInt64() : ToInt642();
+            decimal value = isUnsigned ? ToUInt64() : ToInt64();
             if (type == typeof(IntPtr))
             {
                 return IntPtr.Size == 4 ? new IntPtr((int)value) : new IntPtr((long)value);

@@ -36,7 +36,7 @@ public partial class Boxing
             return intValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return intValue;
         }
@@ -79,7 +79,7 @@ public partial class Boxing
             longValue = Convert.ToInt64(value);
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return longValue;
         }
@@ -236,7 +236,7 @@ public partial class Boxing
             pointerValue = (IntPtr)value;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return pointerValue.ToInt64();
         }
@@ -279,7 +279,7 @@ public partial class Boxing
             pointerValue = (UIntPtr)value;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return (long)pointerValue.ToUInt64();
         }

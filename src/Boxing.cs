@@ -87,8 +87,8 @@ public partial class Boxing
                 }
                 else
                 {
-                    long leftValue = left.ToInt642();
-                    long rightValue = right.ToInt642();
+                    long leftValue = left.ToInt64();
+                    long rightValue = right.ToInt64();
 
                     if(checkOverflow)
                         return new Int64Value(checked(leftValue - rightValue));
@@ -114,8 +114,8 @@ public partial class Boxing
                 }
                 else
                 {
-                    long leftValue = left.ToInt642();
-                    long rightValue = right.ToInt642();
+                    long leftValue = left.ToInt64();
+                    long rightValue = right.ToInt64();
 
                     if(checkOverflow)
                         offset = checked(leftValue - rightValue);
@@ -187,8 +187,8 @@ public partial class Boxing
                 }
                 else
                 {
-                    long leftValue = left.ToInt642();
-                    long rightValue = right.ToInt642();
+                    long leftValue = left.ToInt64();
+                    long rightValue = right.ToInt64();
 
                     if(checkOverflow)
                         return new Int64Value(checked(leftValue * rightValue));
@@ -232,7 +232,7 @@ public partial class Boxing
                 if(isUnsigned)
                     return new Int64Value((long)(left.ToUInt64() / right.ToUInt64()));
 
-                return new Int64Value(left.ToInt642() / right.ToInt642());
+                return new Int64Value(left.ToInt64() / right.ToInt64());
             case TypeCode.Single:
                 if(!isUnsigned)
                     return new SingleValue(left.ToSingle() / right.ToSingle());
@@ -269,7 +269,7 @@ public partial class Boxing
                 if(isUnsigned)
                     return new Int64Value((long)(left.ToUInt64() % right.ToUInt64()));
 
-                return new Int64Value(left.ToInt642() % right.ToInt642());
+                return new Int64Value(left.ToInt64() % right.ToInt64());
             default: throw new InvalidOperationException();
         }
     }
