@@ -95,7 +95,7 @@ public partial class Boxing
             return new PointerValue(Pointer.Box((void*)address, type), type);
         }
         // Every remaining reference type, including null, lands here.
-        return new ExceptionValue(stackValue != null ? stackValue.GetValue() : value);
+        return new ObjectValue(stackValue != null ? stackValue.GetValue() : value);
     }
 
     /// <summary>

@@ -645,11 +645,11 @@ public partial class Boxing
         }
     }
 
-    private sealed class ExceptionValue : ConcreteValue
+    private sealed class ObjectValue : ConcreteValue
     {
         private object objectValue;
 
-        public ExceptionValue(object value)
+        public ObjectValue(object value)
         {
             objectValue = value;
         }
@@ -669,7 +669,7 @@ public partial class Boxing
 
         public override StackValue Duplicate()
         {
-            return new ExceptionValue(objectValue);
+            return new ObjectValue(objectValue);
         }
 
         public override object GetValue()

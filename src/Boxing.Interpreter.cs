@@ -170,7 +170,7 @@ public partial class Boxing
         handlers.Add(OpCodes.Ldc_I8, operand => Push(new Int64Value(operand)));
         handlers.Add(OpCodes.Ldc_R4, operand => Push(new SingleValue(BitConverter.Int32BitsToSingle((int)operand))));
         handlers.Add(OpCodes.Ldc_R8, operand => Push(new DoubleValue(BitConverter.Int64BitsToDouble(operand))));
-        handlers.Add(OpCodes.Ldnull, operand => Push(new ExceptionValue(null)));
+        handlers.Add(OpCodes.Ldnull, operand => Push(new ObjectValue(null)));
 
         OpCode[] loadArguments = { OpCodes.Ldarg_0, OpCodes.Ldarg_1, OpCodes.Ldarg_2, OpCodes.Ldarg_3 };
         OpCode[] loadLocals = { OpCodes.Ldloc_0, OpCodes.Ldloc_1, OpCodes.Ldloc_2, OpCodes.Ldloc_3 };

@@ -8,7 +8,7 @@ public partial class Boxing
     private void AddMemberHandlers()
     {
         handlers.Add(OpCodes.Ldstr, operand => Push(new StringValue(LoadString((int)operand))));
-        handlers.Add(OpCodes.Box, operand => Push(new ExceptionValue(WrapValue(PopValue(), LoadType((int)operand)).GetValue())));
+        handlers.Add(OpCodes.Box, operand => Push(new ObjectValue(WrapValue(PopValue(), LoadType((int)operand)).GetValue())));
         handlers.Add(OpCodes.Unbox_Any, operand => Push(WrapValue(PopValue(), LoadType((int)operand)).AsReference()));
         handlers.Add(OpCodes.Newobj, operand => Push(InvokeConstructor(LoadMethod((int)operand)).AsReference()));
         handlers.Add(OpCodes.Call, operand => CallMethod(LoadMethod((int)operand)));

@@ -59,7 +59,7 @@ public partial class Boxing
                 case TypeCode.Object:
                 case TypeCode.Decimal:
                 case TypeCode.DateTime:
-                    return new ExceptionValue(GetValue());
+                    return new ObjectValue(GetValue());
                 default:
                     return new Int32Value(ToInt32());
             }
