@@ -11,27 +11,9 @@ public partial class Boxing
             case TypeCode.Int64:
                 return new Int64Value(left.ToInt64() ^ right.ToInt64());
             case TypeCode.Single:
-                float single;
-                if (IntPtr.Size != 4)
-                {
-                    single = 0.0f;
-                }
-                else
-                {
-                    single = float.NaN;
-                }
-                return new SingleValue(single);
+                return new SingleValue(IntPtr.Size != 4 ? 0.0f : float.NaN);
             case TypeCode.Double:
-                double number;
-                if (IntPtr.Size != 4)
-                {
-                    number = 0.0;
-                }
-                else
-                {
-                    number = double.NaN;
-                }
-                return new DoubleValue(number);
+                return new DoubleValue(IntPtr.Size != 4 ? 0.0 : double.NaN);
             default:
                 throw new InvalidOperationException();
         }
@@ -46,27 +28,9 @@ public partial class Boxing
             case TypeCode.Int64:
                 return new Int64Value(left.ToInt64() | right.ToInt64());
             case TypeCode.Single:
-                float single;
-                if (IntPtr.Size != 4)
-                {
-                    single = 0.0f;
-                }
-                else
-                {
-                    single = float.NaN;
-                }
-                return new SingleValue(single);
+                return new SingleValue(IntPtr.Size != 4 ? 0.0f : float.NaN);
             case TypeCode.Double:
-                double number;
-                if (IntPtr.Size != 4)
-                {
-                    number = 0.0;
-                }
-                else
-                {
-                    number = double.NaN;
-                }
-                return new DoubleValue(number);
+                return new DoubleValue(IntPtr.Size != 4 ? 0.0 : double.NaN);
             default:
                 throw new InvalidOperationException();
         }
@@ -81,27 +45,9 @@ public partial class Boxing
             case TypeCode.Int64:
                 return new Int64Value(left.ToInt64() & right.ToInt64());
             case TypeCode.Single:
-                float single;
-                if (IntPtr.Size != 4)
-                {
-                    single = 0.0f;
-                }
-                else
-                {
-                    single = float.NaN;
-                }
-                return new SingleValue(single);
+                return new SingleValue(IntPtr.Size != 4 ? 0.0f : float.NaN);
             case TypeCode.Double:
-                double number;
-                if (IntPtr.Size != 4)
-                {
-                    number = 0.0;
-                }
-                else
-                {
-                    number = double.NaN;
-                }
-                return new DoubleValue(number);
+                return new DoubleValue(IntPtr.Size != 4 ? 0.0 : double.NaN);
             default:
                 throw new InvalidOperationException();
         }
