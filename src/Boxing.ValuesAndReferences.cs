@@ -11,16 +11,7 @@ public partial class Boxing
             // which throws there for anything outside int range. The cast is unchecked, so a
             // double beyond the range of the target type gives an unspecified result rather than
             // an exception.
-            long result;
-            if (IntPtr.Size != 4)
-            {
-                result = (long)doubleValue;
-            }
-            else
-            {
-                result = (int)doubleValue;
-            }
-            return new IntPtr(result);
+            return new IntPtr(IntPtr.Size != 4 ? (long)doubleValue : (int)doubleValue);
         }
 
         public override UIntPtr ToNativeUInt()
@@ -28,16 +19,7 @@ public partial class Boxing
             // Same platform split as ToNativeInt: on 32-bit the value goes through uint so that
             // new UIntPtr(ulong) receives something that fits. Negative or oversized doubles are
             // not range-checked here.
-            ulong result;
-            if (IntPtr.Size != 4)
-            {
-                result = (ulong)doubleValue;
-            }
-            else
-            {
-                result = (uint)doubleValue;
-            }
-            return new UIntPtr(result);
+            return new UIntPtr(IntPtr.Size != 4 ? (ulong)doubleValue : (uint)doubleValue);
         }
 
         /// <summary>
@@ -704,15 +686,7 @@ public partial class Boxing
         /// </summary>
         private static unsafe StackValue CreateBox(object value)
         {
-            IntPtr pointer;
-            if (value != null)
-            {
-                pointer = new IntPtr(Pointer.Unbox(value));
-            }
-            else
-            {
-                pointer = IntPtr.Zero;
-            }
+            IntPtr pointer = value != null ? new IntPtr(Pointer.Unbox(value)) : IntPtr.Zero;
             if (IntPtr.Size == 4)
             {
                 return new Int32Value(pointer.ToInt32());
