@@ -113,9 +113,9 @@ public partial class Boxing
             object cached;
             if (tokenCache.TryGetValue(token, out cached))
                 return (string)cached;
-            var v = module.ResolveString(token);
-            tokenCache.Add(token, v);
-            return v;
+            var resolved = module.ResolveString(token);
+            tokenCache.Add(token, resolved);
+            return resolved;
         }
     }
 
@@ -131,9 +131,9 @@ public partial class Boxing
             object cached;
             if (tokenCache.TryGetValue(token, out cached))
                 return (Type)cached;
-            var v = module.ResolveType(token);
-            tokenCache.Add(token, v);
-            return v;
+            var resolved = module.ResolveType(token);
+            tokenCache.Add(token, resolved);
+            return resolved;
         }
     }
 
@@ -144,9 +144,9 @@ public partial class Boxing
             object cached;
             if (tokenCache.TryGetValue(token, out cached))
                 return (MethodBase)cached;
-            var v = module.ResolveMethod(token);
-            tokenCache.Add(token, v);
-            return v;
+            var resolved = module.ResolveMethod(token);
+            tokenCache.Add(token, resolved);
+            return resolved;
         }
     }
 
@@ -157,9 +157,9 @@ public partial class Boxing
             object cached;
             if (tokenCache.TryGetValue(token, out cached))
                 return (FieldInfo)cached;
-            var v = module.ResolveField(token);
-            tokenCache.Add(token, v);
-            return v;
+            var resolved = module.ResolveField(token);
+            tokenCache.Add(token, resolved);
+            return resolved;
         }
     }
 
